@@ -14,7 +14,11 @@ namespace BelreLix
         [STAThread]
         static void Main(string[] args)
         {
-            if (Environment.UserInteractive)
+            // Mono reports every launch as non-interactive, so there only a launch by mono-service
+            // (the first command-line argument is mono-service.exe) takes the service role.
+            bool onMono = Type.GetType("Mono.Runtime") != null;
+            if (onMono ? !Environment.GetCommandLineArgs()[0].EndsWith("mono-service.exe", StringComparison.OrdinalIgnoreCase)
+                       : Environment.UserInteractive)
             {
                 // The mutex is created owned, so a second interactive launch exits at once.
                 using (var mutex = new System.Threading.Mutex(true, TrayMutexName, out bool isNew))
