@@ -22,6 +22,9 @@ namespace BelreLix.Tests
                 foreach (var text in new[] { "Acme Dental", "Front Desk", "http://127.0.0.1:9", ApiClient.AgentVersion,
                                              SystemInfo.GetComputerName(), "Not Installed", "Agent is registered with SyleLia." })
                     TestHost.Find<Label>(form, l => l.Text == text);
+                // With the service not installed, only Install is offered.
+                Assert.True(TestHost.Find<Button>(form, b => b.Text == "Install Service").Enabled);
+                Assert.False(TestHost.Find<Button>(form, b => b.Text == "Start").Enabled);
             }
         }
 
@@ -66,13 +69,19 @@ namespace BelreLix.Tests
         }
 
         [Fact]
-        public void TrayStartKeepsTheWindowHidden()
+        public void TrayStartAndCloseKeepTheWindowInTheTray()
         {
             using (var form = new MainForm(startHidden: true))
             {
                 form.Show();
                 TestHost.PumpUntil(() => false, 0.5);
                 Assert.False(form.Visible);
+
+                // Closing the window by hand hides it to the tray; the program goes on.
+                form.Show();
+                form.Close();
+                Assert.False(form.Visible);
+                Assert.False(form.IsDisposed);
             }
         }
     }
