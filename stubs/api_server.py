@@ -34,11 +34,13 @@ class Handler(BaseHTTPRequestHandler):
     def read_json(self):
         return json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
 
-    def agent(self, computer_id):
-        found = agents.get(computer_id)
-        if found is None:
-            self.answer(404, {"error": "unknown computerId"})
-        return found
+    def find_agent(self, pattern):
+        """The path's match of pattern and the agent it names; the agent is None once a 404 is answered."""
+        m = re.fullmatch(pattern, self.path)
+        agent = agents.get(m[1]) if m else None
+        if agent is None:
+            self.answer(404, {"error": "unknown computerId" if m else "not found"})
+        return m, agent
 
     def do_POST(self):
         body = self.read_json()
@@ -47,10 +49,7 @@ class Handler(BaseHTTPRequestHandler):
                 computer_id = str(uuid.uuid4())
                 agents[computer_id] = {"info": body, "queue": [], "sent": {}, "results": []}
                 return self.answer(200, {"computerId": computer_id})
-            m = re.fullmatch(r"/api/agents/([^/]+)/commands(?:/([^/]+)/result)?", self.path)
-            if not m:
-                return self.answer(404, {"error": "not found"})
-            agent = self.agent(m[1])
+            m, agent = self.find_agent(r"/api/agents/([^/]+)/commands(?:/([^/]+)/result)?")
             if agent is None:
                 return
             if m[2] is None:
@@ -67,10 +66,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         with lock:
-            m = re.fullmatch(r"/api/agents/([^/]+)/(commands|results)", self.path)
-            if not m:
-                return self.answer(404, {"error": "not found"})
-            agent = self.agent(m[1])
+            m, agent = self.find_agent(r"/api/agents/([^/]+)/(commands|results)")
             if agent is None:
                 return
             if m[2] == "results":
