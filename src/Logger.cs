@@ -22,7 +22,7 @@ namespace BelreLix
         public static void Write(string message, EventLogEntryType type)
         {
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{type}] {message}";
-            // The line reaches the file before LogWritten is raised, so MainForm.AppendLog moves its
+            // The line reaches the file before LogWritten is raised, so MainForm.AppendLog can move its
             // tail offset past it and the next tick does not show it twice. FileShare.ReadWrite
             // lets the window's tail reader open the file meanwhile.
             try

@@ -329,11 +329,11 @@ namespace BelreLix
                     if (fs.Length < _logFileOffset) { _logFileOffset = 0; }  // log rolled over
                     if (fs.Length == _logFileOffset) return;
                     fs.Seek(_logFileOffset, SeekOrigin.Begin);
-                    using (var sr = new StreamReader(fs, System.Text.Encoding.UTF8))
+                    using (var sr = new StreamReader(fs, System.Text.Encoding.UTF8, true, 1024, true))
                     {
                         string line;
-                        // Each AppendLog call here also sets _logFileOffset to the current file
-                        // length, and the assignment after the loop sets the final value.
+                        // The reader leaves the stream open, so the assignment after the loop can
+                        // read its length.
                         while ((line = sr.ReadLine()) != null)
                             AppendLog(line);
                     }
@@ -446,8 +446,9 @@ namespace BelreLix
             string exePath = Application.ExecutablePath;
             // sc.exe needs the space after each "key=". The binpath is this same executable, which
             // Program.Main runs as the service when it is launched non-interactively; the service
-            // runs as LocalSystem and starts automatically.
-            RunSc($"create BelreLix binpath= \"{exePath}\" DisplayName= \"BelreLix\" obj= LocalSystem start= auto");
+            // runs as LocalSystem and starts automatically. The path is passed on in quotes, so a
+            // folder with spaces stays one path.
+            if (!RunSc($"create BelreLix binpath= \"\\\"{exePath}\\\"\" DisplayName= \"BelreLix\" obj= LocalSystem start= auto")) return;
             RunSc($"description BelreLix \"SyleLia independent agent – polls for and executes remote management commands.\"");
             RefreshStatus();
             // EnsureStartupEntry writes nothing while no service exists, so it is called only
@@ -464,13 +465,13 @@ namespace BelreLix
             if (r != DialogResult.Yes) return;
 
             // The Uninstall button is enabled only while the service is installed and not running.
-            RunSc("delete BelreLix");
+            if (!RunSc("delete BelreLix")) return;
             RemoveStartupEntry();
             RefreshStatus();
             Logger.Write("Service uninstalled.", EventLogEntryType.Information);
         }
 
-        private void RunSc(string arguments)
+        private bool RunSc(string arguments)
         {
             try
             {
@@ -496,6 +497,7 @@ namespace BelreLix
                             $"sc.exe error (code {proc.ExitCode}):\n{msg}",
                             "Service Control Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
+                    return proc.ExitCode == 0;
                 }
             }
             catch (Exception ex)
@@ -503,6 +505,7 @@ namespace BelreLix
                 // Reached when sc.exe cannot be started at all, which is different from sc.exe
                 // returning an error code.
                 MessageBox.Show($"sc.exe failed:\n{ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
         }
 
@@ -523,9 +526,11 @@ namespace BelreLix
             // thread with BeginInvoke and come back into this same method.
             if (InvokeRequired) { BeginInvoke(new Action<string>(AppendLog), message); return; }
             _txtLog.AppendText(message + "\r\n");
-            // Advance tail pointer past anything we write directly (with/without file)
-            try { if (File.Exists(Logger.LogFilePath))
-                      _logFileOffset = new FileInfo(Logger.LogFilePath).Length; }
+            // Advance tail pointer past a line we wrote directly, when it is all that is new; lines
+            // another process appended before it are left for the next tail read.
+            try { long length = new FileInfo(Logger.LogFilePath).Length;
+                  if (length - _logFileOffset == System.Text.Encoding.UTF8.GetByteCount(message + Environment.NewLine))
+                      _logFileOffset = length; }
             catch { }
             var lines = _txtLog.Lines;
             if (lines.Length > 300)

@@ -1,6 +1,6 @@
 /*
  * The status window's jobs, through MainForm as Program creates it: the stored registration and
- * service status, the Computer ID copy, the activity log and the hidden /tray start.
+ * service status, the Computer ID copy, the activity log, the hidden /tray start and Install.
  */
 using System;
 using System.Diagnostics;
@@ -65,6 +65,33 @@ namespace BelreLix.Tests
                 Assert.True(TestHost.PumpUntil(() => log.Text.Contains(tailed), 5));
                 TestHost.PumpUntil(() => false, 3.5);
                 Assert.Equal(log.Text.IndexOf(tailed), log.Text.LastIndexOf(tailed));
+            }
+        }
+
+        [Fact]
+        public void InstallHandsScTheExecutablePathInQuotes()
+        {
+            // sc.exe is Windows'; a script of that name, first on PATH, records the arguments it gets.
+            string dir = Path.Combine(Path.GetTempPath(), "belrelix-sc"), recorded = Path.Combine(dir, "args");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "sc.exe"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" >> '{recorded}'\n");
+            Process.Start("chmod", "+x " + Path.Combine(dir, "sc.exe")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + path);
+            try
+            {
+                using (var form = new MainForm())
+                {
+                    form.Show();
+                    TestHost.Find<Button>(form, b => b.Text == "Install Service").PerformClick();
+                }
+                // A folder with spaces must reach the service manager as one quoted path.
+                Assert.Contains("\"" + Application.ExecutablePath + "\"", File.ReadAllLines(recorded));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
             }
         }
 
